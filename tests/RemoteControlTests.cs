@@ -22,7 +22,7 @@ public class RemoteControlTests
         try
         {
             Assert.Equal($"已启动远程控制：{StubDevices.PadA}", viewModel.StatusMessage);
-            Assert.Contains(StubDevices.PadA, File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0'));
+            Assert.Equal(["-s", StubDevices.PadA], process.StartInfo.ArgumentList.Take(2));
 
             await viewModel.LaunchForDeviceAsync(device);
 
