@@ -46,10 +46,15 @@ public class DeviceTests
     {
         using var stub = new StubDevices();
         var (config, service) = Join(stub, $$"""{"{{StubDevices.PadA}}": "一号班牌"}""");
-        Assert.Equal("一号班牌", (await service.RefreshAsync()).Single(d => d.Serial == StubDevices.PadA).DisplayName);
+        var listed = await service.RefreshAsync();
+        Assert.Equal("一号班牌", listed.Single(d => d.Serial == StubDevices.PadA).DisplayName);
+        var page = Page(stub, service);
 
-        service.SetAlias(StubDevices.PadB, " 二号班牌 ");
-        service.SetAlias(StubDevices.PadA, " ");
+        foreach (var (serial, alias) in new[] { (StubDevices.PadB, " 二号班牌 "), (StubDevices.PadA, " ") })
+        {
+            (page.CurrentDevice, page.AliasText) = (listed.Single(d => d.Serial == serial), alias);
+            await page.SaveAliasCommand.ExecuteAsync(null);
+        }
 
         var reloaded = new DeviceService(stub.Adb, config, new ConfigService(config.ConfigDirectory).Load(), new LanScanner());
         var devices = await reloaded.RefreshAsync();
@@ -71,6 +76,27 @@ public class DeviceTests
         Assert.Equal("TCP/IP", device.ConnectionType);
 
         Assert.Equal(TcpConnectionStatus.NetworkUnreachable, (await service.ConnectAsync("127.0.0.1", ClosedPort())).Status);
+    }
+
+    [Fact]
+    public async Task PageConnectsAndDisconnectsATcpDevice()
+    {
+        using var stub = new StubDevices();
+        using var listener = Listen();
+        var (_, service) = Join(stub);
+        var refreshed = 0;
+        var page = Page(stub, service, () => { refreshed++; return Task.CompletedTask; });
+        (page.TcpIpAddress, page.TcpPort) = (" 127.0.0.1 ", PortOf(listener).ToString());
+
+        await page.ConnectTcpCommand.ExecuteAsync(null);
+        Assert.StartsWith($"127.0.0.1:{PortOf(listener)}：连接成功", page.StatusMessage);
+        var device = (await service.RefreshAsync()).Single(d => d.ConnectionType == "TCP/IP");
+
+        await page.DisconnectCommand.ExecuteAsync(device);
+
+        Assert.Equal($"已断开 {device.Serial}", page.StatusMessage);
+        Assert.DoesNotContain(await service.RefreshAsync(), d => d.Serial == device.Serial);
+        Assert.Equal(2, refreshed);
     }
 
     [Fact]
