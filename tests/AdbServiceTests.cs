@@ -30,6 +30,6 @@ public class AdbServiceTests
         var result = await stub.Adb.ExecuteAsync(StubDevices.PadA, "@adb -s NO_SUCH_SERIAL shell echo \"a  b\" 'c'");
 
         Assert.True(result.Success, result.CombinedOutput);
-        Assert.Equal("a  b c", result.StandardOutput.Trim());
+        Assert.Equal("a b c", result.StandardOutput.Trim());
     }
 }

@@ -96,7 +96,12 @@ public class DeviceTests
 
         Assert.Equal($"已断开 {device.Serial}", page.StatusMessage);
         Assert.DoesNotContain(await service.RefreshAsync(), d => d.Serial == device.Serial);
-        Assert.Equal(2, refreshed);
+
+        // adb never drops a USB device.
+        await page.DisconnectCommand.ExecuteAsync((await service.RefreshAsync()).Single(d => d.Serial == StubDevices.PadA));
+        Assert.Equal($"断开失败：error: no such device '{StubDevices.PadA}:5555'", page.StatusMessage);
+        Assert.Contains(await service.RefreshAsync(), d => d.Serial == StubDevices.PadA);
+        Assert.Equal(3, refreshed);
     }
 
     [Fact]

@@ -5,9 +5,9 @@ using ADBDeviceManager.Models;
 namespace ADBDeviceManager.Services;
 
 /// <summary>
-/// Starts programs without a shell or window, passing arguments through ArgumentList. A program
-/// that cannot be started gives a failed result carrying the reason. Cancelling kills the process
-/// tree and ends in OperationCanceledException.
+/// Starts programs without a shell or window, passing arguments through ArgumentList (but for
+/// RunExternalAsync). A program that cannot be started gives a failed result carrying the reason.
+/// Cancelling kills the process tree and ends in OperationCanceledException.
 /// </summary>
 public sealed class ProcessRunner
 {
@@ -16,20 +16,25 @@ public sealed class ProcessRunner
         IEnumerable<string> arguments,
         CancellationToken cancellationToken = default)
     {
-        return RunExternalAsync(fileName, arguments, null, null, cancellationToken);
+        return RunProcessAsync(CreateProcess(fileName, arguments, redirect: true), cancellationToken);
     }
 
     /// <summary>
-    /// The environment entries are added to the ones the child inherits.
+    /// Runs a command interpreter such as cmd.exe, which reads its command line as it is and undoes
+    /// no escaping: the arguments go through Arguments joined by spaces as they are, and the last
+    /// one (the line) inside one pair of quotes with nothing escaped. The environment entries are
+    /// added to the ones the child inherits.
     /// </summary>
-    public async Task<AdbResult> RunExternalAsync(
+    public Task<AdbResult> RunExternalAsync(
         string fileName,
         IEnumerable<string> arguments,
         string? workingDirectory,
         IReadOnlyDictionary<string, string>? environment,
         CancellationToken cancellationToken = default)
     {
-        using var process = CreateProcess(fileName, arguments, redirect: true);
+        var process = CreateProcess(fileName, [], redirect: true);
+        var parts = arguments.ToList();
+        process.StartInfo.Arguments = string.Join(' ', parts.SkipLast(1).Append($"\"{parts[^1]}\""));
         if (!string.IsNullOrWhiteSpace(workingDirectory))
         {
             process.StartInfo.WorkingDirectory = workingDirectory;
@@ -40,6 +45,12 @@ public sealed class ProcessRunner
             process.StartInfo.Environment[name] = value;
         }
 
+        return RunProcessAsync(process, cancellationToken);
+    }
+
+    private static async Task<AdbResult> RunProcessAsync(Process created, CancellationToken cancellationToken)
+    {
+        using var process = created;
         if (!TryStart(process, out var error))
         {
             return new AdbResult(string.Empty, error, -1);

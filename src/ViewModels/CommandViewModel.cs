@@ -17,7 +17,7 @@ public partial class CommandViewModel : PageViewModelBase
     public ObservableCollection<string> CommandHistory { get; } = new();
 
     [ObservableProperty]
-    private string _commandText = "shell getprop";
+    private string _commandText = "adb shell getprop";
 
     [ObservableProperty]
     private string _workingDirectory;
