@@ -181,7 +181,7 @@ public sealed class AdbService
 
     public Task<AdbResult> ReadTextFileAsync(string serial, string remotePath, CancellationToken cancellationToken = default)
     {
-        return ExecuteAsync(serial, $"shell cat {remotePath}", cancellationToken);
+        return _processRunner.RunAsync(AdbPath, ["-s", serial, "shell", "cat", remotePath], cancellationToken);
     }
 
     /// <summary>

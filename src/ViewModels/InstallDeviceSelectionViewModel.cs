@@ -264,14 +264,14 @@ namespace ADBDeviceManager.ViewModels
                             try
                             {
                                 // The exception is caught so one bad APK does not end this
-                                // device's loop or the other devices' tasks. The exception message
-                                // is taken first, so it wins over adb output.
+                                // device's loop or the other devices' tasks. Unless an earlier APK
+                                // already failed, the exception message is kept for this device.
                                 result = await _adbService.InstallAsync(device.Serial, apkPath);
                             }
                             catch (Exception ex)
                             {
                                 deviceFailed = true;
-                                deviceFailure = ex.Message;
+                                if (string.IsNullOrWhiteSpace(deviceFailure)) deviceFailure = ex.Message;
                             }
 
                             // A null result, which happens after an exception, also counts as a

@@ -75,7 +75,7 @@ namespace ADBDeviceManager.ViewModels
             SettingsPage = new SettingsViewModel(configService, configuration.Settings, adbService, ApplySettings);
 
             CurrentPage = DevicePage;
-            _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(configuration.Settings.RefreshIntervalMs) };
+            _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Math.Clamp(configuration.Settings.RefreshIntervalMs, 1000, 60000)) };
             _refreshTimer.Tick += async (_, _) => await RefreshDevicesAsync();
             if (configuration.Settings.AutoRefresh) _refreshTimer.Start();
             _ = RefreshDevicesAsync();

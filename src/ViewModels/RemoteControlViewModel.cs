@@ -72,8 +72,9 @@ public partial class RemoteControlViewModel : PageViewModelBase
         }
 
         var arguments = new[] { "-s", serial, "--window-title", $"远程控制 · {device.DisplayName}" };
-        // On failure the runner returns null and error holds the reason. The previous handle is
-        // overwritten either way.
+        // On failure the runner returns null and error holds the reason. The previous, exited
+        // process is released first.
+        _scrcpyProcess?.Dispose();
         _scrcpyProcess = _processRunner.StartDetached(ScrcpyPath.Trim(), arguments, out var error);
         if (_scrcpyProcess is null)
         {
