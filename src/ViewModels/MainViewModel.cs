@@ -75,7 +75,7 @@ namespace ADBDeviceManager.ViewModels
             SettingsPage = new SettingsViewModel(configService, configuration.Settings, adbService, ApplySettings);
 
             CurrentPage = DevicePage;
-            _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Math.Clamp(configuration.Settings.RefreshIntervalMs, 1000, 60000)) };
+            _refreshTimer = new DispatcherTimer { Interval = RefreshInterval };
             _refreshTimer.Tick += async (_, _) => await RefreshDevicesAsync();
             if (configuration.Settings.AutoRefresh) _refreshTimer.Start();
             _ = RefreshDevicesAsync();
@@ -176,11 +176,13 @@ namespace ADBDeviceManager.ViewModels
             OnPropertyChanged(nameof(IsLogsPage)); OnPropertyChanged(nameof(IsCommandsPage)); OnPropertyChanged(nameof(IsApplicationsPage)); OnPropertyChanged(nameof(IsSettingsPage));
         }
 
+        // Clamped to 1–60 s, e.g. 500 becomes 1000 ms and 120000 becomes 60000 ms.
+        private TimeSpan RefreshInterval => TimeSpan.FromMilliseconds(Math.Clamp(_configuration.Settings.RefreshIntervalMs, 1000, 60000));
+
         private void ApplySettings()
         {
             _adbService.UpdatePath(_configuration.Settings.AdbPath);
-            // Clamped to 1–60 s, e.g. 500 becomes 1000 ms and 120000 becomes 60000 ms.
-            _refreshTimer.Interval = TimeSpan.FromMilliseconds(Math.Clamp(_configuration.Settings.RefreshIntervalMs, 1000, 60000));
+            _refreshTimer.Interval = RefreshInterval;
             if (_configuration.Settings.AutoRefresh) _refreshTimer.Start(); else _refreshTimer.Stop();
             StatusMessage = "设置已保存";
             RemotePage.RefreshSettings();
