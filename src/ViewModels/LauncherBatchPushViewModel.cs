@@ -81,7 +81,7 @@ namespace ADBDeviceManager.ViewModels
             }
         }
 
-        public string RemotePath => "/system/etc/link.zalritia.launcher/files/apps.json";
+        public string RemotePath => LauncherAppsConfig.RemotePath;
         public string JsonPreview => _json;
         public int SelectedCount => Devices.Count(device => device.IsSelected);
         public string SelectedCountText => $"已选择 {SelectedCount} / {Devices.Count} 台在线设备";
@@ -160,11 +160,9 @@ namespace ADBDeviceManager.ViewModels
                         // failure and never faults Task.WhenAll or stops the other pushes.
                         try
                         {
-                            // This path repeats RemotePath. Both must be changed together, or the
-                            // dialog shows a different path from the one written.
                             AdbResult result = await _adbService.PushTextFileAsync(
                                 device.Serial,
-                                "/system/etc/link.zalritia.launcher/files/apps.json",
+                                RemotePath,
                                 _json);
 
                             if (result.Success)

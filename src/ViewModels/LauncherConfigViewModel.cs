@@ -15,7 +15,7 @@ namespace ADBDeviceManager.ViewModels
 {
     public partial class LauncherConfigViewModel : ObservableObject
     {
-        private const string RemoteConfigPath = "/system/etc/link.zalritia.launcher/files/apps.json";
+        private const string RemoteConfigPath = LauncherAppsConfig.RemotePath;
 
         private static readonly JsonSerializerOptions JsonOptions = new()
         {
@@ -76,7 +76,7 @@ namespace ADBDeviceManager.ViewModels
                     AddAppItem(app.PackageName);
                     // Compared ignoring case, so a stored "COM.ANDROID.SETTINGS" counts and no
                     // second settings entry is added.
-                    hasSettings |= app.PackageName.Equals("com.android.settings", StringComparison.OrdinalIgnoreCase);
+                    hasSettings |= app.PackageName.Equals(LauncherAppsConfig.SettingsPackageName, StringComparison.OrdinalIgnoreCase);
                 }
             }
 
@@ -84,7 +84,7 @@ namespace ADBDeviceManager.ViewModels
             if (!hasSettings)
             {
                 // 设置应用必须存在。
-                AddAppItem("com.android.settings");
+                AddAppItem(LauncherAppsConfig.SettingsPackageName);
             }
 
             // Runs after the settings entry may have been appended. A stored list of only
